@@ -237,8 +237,8 @@ namespace XPSFileConverter
             // denotes text objects).
             foreach (UIElement element in fixedPage.Children)
             {
-                // The Canvas branch only adds to the offsets, so they are cleared here to stop one
-                // top-level child's translation from carrying into the next.
+                // The Canvas branch takes its translation off again after its children; the offsets
+                // are cleared here so that each top-level child starts from the page origin.
                 offsetX = 0;
                 offsetY = 0;
                 ConvertElement(element, pathHelper, glyphHelper, nbDocument, pageNum);
@@ -279,6 +279,9 @@ namespace XPSFileConverter
 
                 foreach (UIElement child in canvas.Children)
                     ConvertElement(child, pathHelper, glyphHelper, nbDocument, pageNum);
+
+                offsetX -= canvas.RenderTransform.Value.OffsetX;
+                offsetY -= canvas.RenderTransform.Value.OffsetY;
             }
             else
             {
