@@ -146,11 +146,13 @@ namespace XPSFileConverter
                 XPSNBI.ManagedNBDoc nbDocument = new ManagedNBDoc();
 
                 // Only the interactive path reaches here. Every fixed document is appended to the
-                // same notebook document.
+                // same notebook document, so page numbers count across the whole sequence and start
+                // at 0, as in ConvertToPng.
+                UINT32 pageNum = 0;
                 foreach (DocumentReference docRef in fixedDocumentSequence.References)
                 {
                     // Fixed doc number can be determined by index here.
-                    ReadFixedDocument(docRef, false, nbDocument);
+                    ReadFixedDocument(docRef, false, nbDocument, ref pageNum);
                 }
 
                 return nbDocument.SaveNBFile(notebookFile);
@@ -171,15 +173,18 @@ namespace XPSFileConverter
         /// <param name="nbDocument">
         /// The src document to which a Fixed Document corresponds.
         /// </param>
+        /// <param name="pageNum">
+        /// The notebook page number of the document's first page; on return, the number after its
+        /// last page.
+        /// </param>
         /// <return value="bRead">
         /// On success, return true. Otherwise, false.
         /// </return>
-        private bool ReadFixedDocument(DocumentReference docRef, bool bForceReload, ManagedNBDoc nbDocument)
+        private bool ReadFixedDocument(DocumentReference docRef, bool bForceReload, ManagedNBDoc nbDocument,
+                                       ref UINT32 pageNum)
         {
             FixedDocument fixedDoc = docRef.GetDocument(bForceReload);
 
-            // Page numbers count within one FixedDocument and start at 0.
-            UINT32 pageNum = 0;
             foreach (PageContent pageContent in fixedDoc.Pages)
             {
                 nbDocument.AddPage(pageNum);
@@ -531,7 +536,7 @@ namespace XPSFileConverter
             }
 
             Byte[] bytes = new Byte[32];
-            stream.Read(bytes, 0, 32);
+            ReadBytes(stream, bytes, 32);
             for (int i = 0; i < 32; ++i)
             {
                 // j = 15 - (i % 16), so i = 0 → 15, i = 15 → 0, i = 16 → 15. Each half of the
@@ -562,11 +567,25 @@ namespace XPSFileConverter
 
             // The whole font is read into a single array, so its length must fit in an int.
             Byte[] bytes = new Byte[stream.Length];
-            stream.Read(bytes, 0, (int)(stream.Length));
+            ReadBytes(stream, bytes, (int)(stream.Length));
             tempFileStream.Write(bytes, 0, (int)(stream.Length));
 
             stream.Close();
             tempFileStream.Close();
+        }
+
+        /// <summary>
+        /// Read count bytes into bytes, or fewer where the stream ends first. One Read may return
+        /// fewer bytes than asked for, as a compressed package part's stream does.
+        /// </summary>
+        private static void ReadBytes(Stream stream, Byte[] bytes, int count)
+        {
+            int total = 0;
+            int read;
+            while (total < count && (read = stream.Read(bytes, total, count - total)) > 0)
+            {
+                total += read;
+            }
         }
 
         private static void ObfuscatedFontHelper3(XPSFileConverter converter,
@@ -582,12 +601,16 @@ namespace XPSFileConverter
                 // on a duplicate key, which is caught below.
                 fontFiles.Add(fileName.ToUpper(), tempFilePath);
 
-                PrivateFontCollection pfc = new PrivateFontCollection();
-                pfc.AddFontFile(tempFilePath);
+                // Disposing the collection releases the font file and its native resources; only
+                // the name is kept.
+                using (PrivateFontCollection pfc = new PrivateFontCollection())
+                {
+                    pfc.AddFontFile(tempFilePath);
 
-                // only load the font, don't install it in the system.
+                    // only load the font, don't install it in the system.
 
-                fontNames.Add(fileName.ToUpper(), pfc.Families[0].Name);
+                    fontNames.Add(fileName.ToUpper(), pfc.Families[0].Name);
+                }
             }
             catch (System.IO.FileNotFoundException) { }
             catch (System.ArgumentException) { }
