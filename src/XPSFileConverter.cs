@@ -105,19 +105,19 @@ namespace XPSFileConverter
             // static dictionary.
             XPSFontHelper.GetObfuscatedFonts(this);
 
-            string dumpStr1 = "fontName dictionary is as follows\r\n";
+            string dumpStr = "fontName dictionary is as follows\r\n";
             foreach (String key in fontNames.Keys)
             {
-                dumpStr1 = dumpStr1 + "\t" + key + " " + fontNames[key] + "\r\n";
+                dumpStr = dumpStr + "\t" + key + " " + fontNames[key] + "\r\n";
             }
-            DebugLog.Message(DebugLog.GetLineNumber(), dumpStr1);
+            DebugLog.Message(DebugLog.GetLineNumber(), dumpStr);
 
-            dumpStr1 = "fontFiles dictionary is as follows\r\n";
+            dumpStr = "fontFiles dictionary is as follows\r\n";
             foreach (String key in fontFiles.Keys)
             {
-                dumpStr1 = dumpStr1 + "\t" + key + " " + fontFiles[key] + "\r\n";
+                dumpStr = dumpStr + "\t" + key + " " + fontFiles[key] + "\r\n";
             }
-            DebugLog.Message(DebugLog.GetLineNumber(), dumpStr1);
+            DebugLog.Message(DebugLog.GetLineNumber(), dumpStr);
         }
 
         /// <summary>
@@ -460,7 +460,7 @@ namespace XPSFileConverter
 
                         // Derives the dictionary key and the temporary path. Keys are upper-cased,
                         // so a font shared by several pages is extracted only once.
-                        ObfuscatedFontsHelper1(font, ref fileName, ref tempFilePath);
+                        GetFontFileNameAndTempPath(font, ref fileName, ref tempFilePath);
 
                         // if font exists in Dictionary, then skip it and process next
                         if (fontNames.ContainsKey(fileName.ToUpper()))
@@ -471,15 +471,15 @@ namespace XPSFileConverter
                         // visit fonts and make a copy of it.
                         if (font.IsObfuscated)
                         {
-                            ObfuscatedFontsHelper2(font, fileName, tempFilePath);
+                            WriteDeobfuscatedFont(font, fileName, tempFilePath);
                         }
                         else
                         {
-                            NonObfuscatedFontHelper2(font, fileName, tempFilePath);
+                            WriteNonObfuscatedFont(font, fileName, tempFilePath);
                         }
 
                         // load the font file and store the font name in a dictionary
-                        ObfuscatedFontHelper3(converter, fileName, tempFilePath);
+                        LoadFontName(converter, fileName, tempFilePath);
                     }
                 }
             }
@@ -488,7 +488,7 @@ namespace XPSFileConverter
         ///////////////////////////////////////////
         // private methods
 
-        private static void ObfuscatedFontsHelper1(XpsFont font, ref String fileName, ref String tempFilePath)
+        private static void GetFontFileNameAndTempPath(XpsFont font, ref String fileName, ref String tempFilePath)
         {
             // For font's Uri, something like the following:
             //
@@ -516,7 +516,7 @@ namespace XPSFileConverter
             tempFilePath = ConversionHelper.GetTemporaryFilePath(ext, fontFileName);
         }
 
-        private static void ObfuscatedFontsHelper2(XpsFont font, String fileName, String tempFilePath)
+        private static void WriteDeobfuscatedFont(XpsFont font, String fileName, String tempFilePath)
         {
             Stream stream = font.GetStream();
             // CreateNew throws IOException if the file already exists.
@@ -559,7 +559,7 @@ namespace XPSFileConverter
             tempFileStream.Close();
         }
 
-        private static void NonObfuscatedFontHelper2(XpsFont font, String fileName, String tempFilePath)
+        private static void WriteNonObfuscatedFont(XpsFont font, String fileName, String tempFilePath)
         {
             Stream stream = font.GetStream();
             FileStream tempFileStream = new FileStream(tempFilePath,
@@ -588,8 +588,8 @@ namespace XPSFileConverter
             }
         }
 
-        private static void ObfuscatedFontHelper3(XPSFileConverter converter,
-                                                  String fileName, String tempFilePath)
+        private static void LoadFontName(XPSFileConverter converter,
+                                         String fileName, String tempFilePath)
         {
             Dictionary<String, String> fontNames = converter.GetFontNames();
             Dictionary<String, String> fontFiles = converter.GetFontFiles();
