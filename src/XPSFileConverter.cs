@@ -201,7 +201,7 @@ namespace XPSFileConverter
             FrameworkElement page = docPage.Visual as FrameworkElement;
             // Uses the rendered width of the visual, not FixedPage.Width. Must be set before
             // ConvertImage runs.
-            pageRatio = (double)nbPageWidth / page.ActualWidth;
+            pageRatio = nbPageWidth / page.ActualWidth;
             
             PngForWholePageConversionHelper.ConvertImage(
                 page, this, filePath);
@@ -226,7 +226,7 @@ namespace XPSFileConverter
             FixedPage fixedPage = page.GetPageRoot(bForceReload);
 
             // to control the size of the notebook page
-            pageRatio = nbPageWidth / (double) fixedPage.Width;
+            pageRatio = nbPageWidth / fixedPage.Width;
             // The height is scaled by the same ratio as the width, so the aspect ratio is kept.
             // For example, 816 x 1056 gives 1056 * 800 / 816 = 1035.29, which the cast truncates
             // to 1035.
@@ -355,7 +355,7 @@ namespace XPSFileConverter
                     var page = paginator.GetPage((int)pageNum).Visual as FrameworkElement;
                     // The ratio is computed locally here; the static pageRatio is not touched in
                     // this branch.
-                    var ratio = (double)nbPageWidth / (double)page.ActualWidth;
+                    var ratio = nbPageWidth / page.ActualWidth;
                     doc.SetPageHeight(pageNum, (int)(page.ActualHeight*ratio));
                     doc.SetPageName(pageNum, page.Name);
 
@@ -447,7 +447,6 @@ namespace XPSFileConverter
             IXpsFixedDocumentSequenceReader reader =
                 converter.GetIXpsFixedDocumentSequenceReader();
             Dictionary<String, String> fontNames = converter.GetFontNames();
-            Dictionary<String, String> fontFiles = converter.GetFontFiles();
 
             foreach (IXpsFixedDocumentReader docReader in reader.FixedDocuments)
             {
